@@ -1,0 +1,60 @@
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+using static GwpLogin.Tests.Harness;
+
+namespace GwpLogin.Tests
+{
+    // the jobs that need no server: server.txt points at a free port where nothing listens
+    public class WindowTests
+    {
+        public WindowTests()
+        {
+            Reset(FreePort());
+        }
+
+        [Fact]
+        public void OpensInCompanyModeWithTheLastCompanyName()
+        {
+            File.WriteAllText(GwpLauncherBridge.DataFile("company.txt"), "一号商贸\n");
+            using (LoginForm f = Open())
+            {
+                Assert.Equal("一号商贸", Get<TextBox>(f, "_company").Text);
+                Assert.True(Get<TextBox>(f, "_company").Visible);
+                Assert.False(Get<TextBox>(f, "_user").Visible);
+            }
+        }
+
+        [Fact]
+        public void ModeLinkSwitchesToAccountAndBack()
+        {
+            using (LoginForm f = Open())
+            {
+                SwitchMode(f);
+                Assert.True(Get<TextBox>(f, "_user").Visible && Get<TextBox>(f, "_pass").Visible && Get<CheckBox>(f, "_remember").Visible);
+                Assert.False(Get<TextBox>(f, "_company").Visible);
+                Assert.Equal("← 使用公司名称登录", Get<LinkLabel>(f, "_modeLink").Text);
+                SwitchMode(f);
+                Assert.True(Get<TextBox>(f, "_company").Visible);
+                Assert.False(Get<TextBox>(f, "_user").Visible);
+                Assert.Equal("使用账号密码登录 →", Get<LinkLabel>(f, "_modeLink").Text);
+            }
+        }
+
+        // a request sent would end in "连接服务器失败"
+        [Fact]
+        public void InputChecksStopALoginBeforeAnyRequest()
+        {
+            using (LoginForm f = Open())
+            {
+                Get<TextBox>(f, "_company").Text = " 一 ";
+                Login(f);
+                Assert.Equal("请输入公司名称", Status(f));
+                SwitchMode(f);
+                Account(f, "alice", "", false);
+                Login(f);
+                Assert.Equal("请输入账号和密码", Status(f));
+            }
+        }
+    }
+}
