@@ -41,19 +41,25 @@ namespace GwpLogin.Tests
             }
         }
 
-        // a request sent would end in "连接服务器失败"
+        // the input checks stop a login before any request: one sent ends in "连接服务器失败"
         [Fact]
-        public void InputChecksStopALoginBeforeAnyRequest()
+        public void InputChecksAndAnUnreachableServer()
         {
             using (LoginForm f = Open())
             {
                 Get<TextBox>(f, "_company").Text = " 一 ";
                 Login(f);
                 Assert.Equal("请输入公司名称", Status(f));
+                Get<TextBox>(f, "_company").Text = "一号商贸";
+                Login(f);
+                Assert.StartsWith("连接服务器失败", Status(f));
                 SwitchMode(f);
                 Account(f, "alice", "", false);
                 Login(f);
                 Assert.Equal("请输入账号和密码", Status(f));
+                Account(f, "alice", "alice-pw", false);
+                Login(f);
+                Assert.StartsWith("连接服务器失败", Status(f));
             }
         }
     }

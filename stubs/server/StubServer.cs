@@ -38,7 +38,7 @@ namespace GwpServerStub
 
         public StubServer(int port)
         {
-            string file = Path.Combine(Path.GetDirectoryName(typeof(StubServer).Assembly.Location), "data.json");
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json");
             Data = new JavaScriptSerializer().Deserialize<Data>(File.ReadAllText(file, Encoding.UTF8));
             _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             _listener.Start();
