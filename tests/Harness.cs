@@ -14,7 +14,7 @@ namespace GwpLogin.Tests
     // stubs/ first on PATH, a data folder and a stand-in log of the tests' own, server.txt written before each window
     internal static class Harness
     {
-        public static readonly string Scratch = Path.Combine(Path.GetTempPath(), "gwplogin-tests");
+        private static readonly string Scratch = Path.Combine(Path.GetTempPath(), "gwplogin-tests");
         private static readonly string Log = Path.Combine(Scratch, "stubs.log");
 
         static Harness()
