@@ -14,8 +14,8 @@ namespace GwpLogin
 {
     internal class LoginForm : Form
     {
-        private const string DefaultServer = "http://login.server.example:8090";   // 域名(主)
-        private const string FallbackServer = "http://203.0.113.10:8090";           // IP兜底(域名不通时)
+        private const string DefaultServer = "https://login.server.example:8090";   // 域名(主)
+        private const string FallbackServer = "https://203.0.113.10:8090";          // IP兜底(域名不通时)
         private static bool _fallbackMode = false;
 
         private readonly TextBox _user;
@@ -336,7 +336,7 @@ namespace GwpLogin
                     _btn.Enabled = true;
                     this.Hide();
                     RenewForm rf = new RenewForm(ServerBase, user, pass);
-                    try { rf.ShowDialog(this); if (!rf.Renewed) { this.Show(); return; } }
+                    try { rf.ShowDialog(this); this.Show(); if (!rf.Renewed) return; }
                     finally { rf.Dispose(); }
                 }
                 Launch(user, pass);
@@ -345,7 +345,7 @@ namespace GwpLogin
             {
                 if (ex is WebException || ex.Message.Contains("未能解析") || ex.Message.Contains("resolve"))
                 {
-                    try { _fallbackMode = true; LoadPromo(); string fb = HttpPost(ServerBase + "/api/auth/login", "loginName=" + Uri.EscapeDataString(user) + "&password=" + Uri.EscapeDataString(pass) + "&deviceId=" + Uri.EscapeDataString(Environment.MachineName)); var d2 = Parse(fb); if (d2 != null && Convert.ToBoolean(d2["ok"])) { SaveCred(); if (d2.ContainsKey("expired") && Convert.ToBoolean(d2["expired"])) { _status.Text = ""; _btn.Enabled = true; this.Hide(); RenewForm rf2 = new RenewForm(ServerBase, user, pass); try { rf2.ShowDialog(this); if (!rf2.Renewed) { this.Show(); return; } } finally { rf2.Dispose(); } } Launch(user, pass); return; } }
+                    try { _fallbackMode = true; LoadPromo(); string fb = HttpPost(ServerBase + "/api/auth/login", "loginName=" + Uri.EscapeDataString(user) + "&password=" + Uri.EscapeDataString(pass) + "&deviceId=" + Uri.EscapeDataString(Environment.MachineName)); var d2 = Parse(fb); if (d2 != null && Convert.ToBoolean(d2["ok"])) { SaveCred(); if (d2.ContainsKey("expired") && Convert.ToBoolean(d2["expired"])) { _status.Text = ""; _btn.Enabled = true; this.Hide(); RenewForm rf2 = new RenewForm(ServerBase, user, pass); try { rf2.ShowDialog(this); this.Show(); if (!rf2.Renewed) return; } finally { rf2.Dispose(); } } Launch(user, pass); _btn.Enabled = true; return; } }
                     catch { }
                 }
                 _status.ForeColor = Color.FromArgb(0xD6, 0x45, 0x41); _status.Text = "连接服务器失败：" + ex.Message;

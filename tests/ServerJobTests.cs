@@ -97,6 +97,7 @@ namespace GwpLogin.Tests
                 OnDialog<RenewForm>(d => { _server.MarkPaid("A001"); Click(d, "已付款，重新检查"); });
                 Login(f);
                 Assert.Contains("username:s:a001", Launched());
+                Assert.True(f.Visible);
             }
         }
 

@@ -1,4 +1,9 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using static GwpLogin.Tests.Harness;
@@ -60,6 +65,49 @@ namespace GwpLogin.Tests
                 Account(f, "alice", "alice-pw", false);
                 Login(f);
                 Assert.StartsWith("连接服务器失败", Status(f));
+            }
+        }
+
+        // no server.txt: a proxy of the test's own, between the window and the built-in servers, sees TLS tunnels and never the password
+        [Fact]
+        public void AccountLoginToTheBuiltInServersGoesOverTls()
+        {
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server.txt"));
+            TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            StringBuilder seen = new StringBuilder();
+            new Thread(() =>
+            {
+                byte[] b = new byte[4096];
+                try
+                {
+                    while (true)
+                        using (TcpClient c = proxy.AcceptTcpClient())
+                        {
+                            c.ReceiveTimeout = 500;
+                            try { for (int n; (n = c.GetStream().Read(b, 0, b.Length)) > 0;) lock (seen) seen.Append(Encoding.UTF8.GetString(b, 0, n)); }
+                            catch (IOException) { }
+                        }
+                }
+                catch (SocketException) { }
+            }) { IsBackground = true }.Start();
+            IWebProxy before = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port);
+            try
+            {
+                using (LoginForm f = Open())
+                {
+                    SwitchMode(f);
+                    Account(f, "alice", "alice-pw", false);
+                    Login(f);
+                    Assert.StartsWith("连接服务器失败", Status(f));
+                }
+            }
+            finally { WebRequest.DefaultWebProxy = before; proxy.Stop(); }
+            lock (seen)
+            {
+                Assert.DoesNotContain("alice-pw", seen.ToString());
+                Assert.StartsWith("CONNECT ", seen.ToString());
             }
         }
     }
