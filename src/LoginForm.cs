@@ -48,12 +48,11 @@ namespace GwpLogin
             {
                 // 切换：公司名称登录 ↔ 账号密码登录
                 _nameMode = !_nameMode;
-                bool nm = _nameMode;
-                _company.Visible = lN.Visible = _modeLink.Visible = nm;
-                _user.Visible = _pass.Visible = l1.Visible = l2.Visible = _remember.Visible = !nm;
+                _company.Visible = lN.Visible = _modeLink.Visible = _nameMode;
+                _user.Visible = _pass.Visible = l1.Visible = l2.Visible = _remember.Visible = !_nameMode;
                 _modeLink.Visible = true;
-                _modeLink.Text = nm ? "使用账号密码登录 →" : "← 使用公司名称登录";
-                if (nm) _company.Focus(); else _user.Focus();
+                _modeLink.Text = _nameMode ? "使用账号密码登录 →" : "← 使用公司名称登录";
+                if (_nameMode) _company.Focus(); else _user.Focus();
             };
             _user = new TextBox { Bounds = new Rectangle(110, 89, 220, 28), Font = new Font("Microsoft YaHei", 10f), Visible = false };
             _pass = new TextBox { Bounds = new Rectangle(110, 129, 220, 28), Font = new Font("Microsoft YaHei", 10f), UseSystemPasswordChar = true, Visible = false };
@@ -245,12 +244,11 @@ namespace GwpLogin
                 {
                     // 弈之博客户端：进度提示
                     _status.Text = "正在启动弈之博客户端…";
-                    System.Windows.Forms.Application.DoEvents();
+                    Application.DoEvents();
                     // 登录窗避让：启动原生客户端前先隐藏，否则登录窗盖住原生客户端
-                    LoginForm self = this;
-                    self.Hide();
+                    Hide();
                     try { GwpLauncherBridge.LaunchEsl(d4, ServerBase); }
-                    finally { self.Show(); self.Activate(); }
+                    finally { Show(); Activate(); }
                     _status.ForeColor = Color.FromArgb(0x2E, 0x9E, 0x5B);
                     _status.Text = "客户端已启动，请登录使用；本窗口可以关闭";
                 }
@@ -396,14 +394,13 @@ namespace GwpLogin
                 {
                     // 弈之博客户端：分步进度提示（首次要等）
                     _status.Text = "正在准备弈之博客户端…（首次约1-2分钟，请勿关闭）";
-                    System.Windows.Forms.Application.DoEvents();
+                    Application.DoEvents();
                     _status.Text = "正在启动弈之博客户端…";
-                    System.Windows.Forms.Application.DoEvents();
+                    Application.DoEvents();
                     // 登录窗避让：启动原生客户端前先隐藏，否则登录窗盖住原生客户端
-                    LoginForm self = this;
-                    self.Hide();
+                    Hide();
                     try { GwpLauncherBridge.LaunchEsl(d4, ServerBase); }
-                    finally { self.Show(); self.Activate(); }
+                    finally { Show(); Activate(); }
                     _status.ForeColor = Color.FromArgb(0x2E, 0x9E, 0x5B);
                     _status.Text = "客户端已启动，请登录使用；本窗口可以关闭";
                 }
