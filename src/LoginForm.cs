@@ -39,17 +39,17 @@ namespace GwpLogin
             ClientSize = new Size(380, 400);
             Label title = new Label { Text = "弈之博软件云平台", Font = new Font("Microsoft YaHei", 16f, FontStyle.Bold), ForeColor = Color.FromArgb(0x17, 0x32, 0x4D), AutoSize = false, TextAlign = ContentAlignment.MiddleCenter, Bounds = new Rectangle(0, 18, 380, 34) };
             Label hint = new Label { Text = "输入您的弈之博客户端账号密码，一键进入管家婆", ForeColor = Color.FromArgb(0x88, 0x99, 0xA6), Font = new Font("Microsoft YaHei", 9f), AutoSize = false, TextAlign = ContentAlignment.MiddleCenter, Bounds = new Rectangle(0, 52, 380, 20) };
-            Label l1 = new Label { Text = "账号", Bounds = new Rectangle(50, 92, 60, 20), Visible = false };
-            Label l2 = new Label { Text = "密码", Bounds = new Rectangle(50, 132, 60, 20), Visible = false };
-            Label lN = new Label { Text = "公司名称", Bounds = new Rectangle(30, 92, 80, 20) };
+            Label userLabel = new Label { Text = "账号", Bounds = new Rectangle(50, 92, 60, 20), Visible = false };
+            Label passLabel = new Label { Text = "密码", Bounds = new Rectangle(50, 132, 60, 20), Visible = false };
+            Label companyLabel = new Label { Text = "公司名称", Bounds = new Rectangle(30, 92, 80, 20) };
             _company = new TextBox { Bounds = new Rectangle(110, 89, 220, 28), Font = new Font("Microsoft YaHei", 10f) };
             _modeLink = new LinkLabel { Text = "使用账号密码登录 →", Bounds = new Rectangle(110, 158, 220, 18), ForeColor = Color.FromArgb(0x88, 0x99, 0xA6), Font = new Font("Microsoft YaHei", 8f), TextAlign = ContentAlignment.MiddleRight };
             _modeLink.Click += (s, e) =>
             {
                 // 切换：公司名称登录 ↔ 账号密码登录
                 _nameMode = !_nameMode;
-                _company.Visible = lN.Visible = _modeLink.Visible = _nameMode;
-                _user.Visible = _pass.Visible = l1.Visible = l2.Visible = _remember.Visible = !_nameMode;
+                _company.Visible = companyLabel.Visible = _modeLink.Visible = _nameMode;
+                _user.Visible = _pass.Visible = userLabel.Visible = passLabel.Visible = _remember.Visible = !_nameMode;
                 _modeLink.Visible = true;
                 _modeLink.Text = _nameMode ? "使用账号密码登录 →" : "← 使用公司名称登录";
                 if (_nameMode) _company.Focus(); else _user.Focus();
@@ -72,7 +72,7 @@ namespace GwpLogin
                 if (line < _promoUrls.Count && _promoUrls[line].Length > 0) Process.Start(_promoUrls[line]);
             };
             AcceptButton = _btn;
-            Controls.AddRange(new Control[] { title, hint, l1, l2, lN, _user, _pass, _company, _modeLink, _remember, _btn, _status, _portalLink, _promo });
+            Controls.AddRange(new Control[] { title, hint, userLabel, passLabel, companyLabel, _user, _pass, _company, _modeLink, _remember, _btn, _status, _portalLink, _promo });
             LoadSaved();
             LoadPromo();
             _company.Focus();
@@ -223,9 +223,9 @@ namespace GwpLogin
                 if (apps.Count > 1)
                 {
                     List<string> items = new List<string>(); foreach (Dictionary<string, object> a in apps) items.Add(Convert.ToString(a["name"]));
-                    int pri = Chooser.PickOne("选择程序", "要打开哪个？", items);
-                    if (pri < 0) { _status.Text = ""; return; }
-                    appId = Convert.ToString(((Dictionary<string, object>)apps[pri])["id"]);
+                    int pick = Chooser.PickOne("选择程序", "要打开哪个？", items);
+                    if (pick < 0) { _status.Text = ""; return; }
+                    appId = Convert.ToString(((Dictionary<string, object>)apps[pick])["id"]);
                 }
                 else appId = Convert.ToString(((Dictionary<string, object>)apps[0])["id"]);
                 string res3 = HttpPost(ServerBase + "/api/portal/launch" + (appId != null ? "?appId=" + Uri.EscapeDataString(appId) : ""), "", cookies);
